@@ -203,6 +203,7 @@ namespace RabbitTV
                         string exchangeName = _QueueRead;
                         string queueName = _QueueRead;
                         string routingKey = _QueueRead;
+                        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
                         var consumer = new EventingBasicConsumer(channel);
                         consumer.Received += (model, ea) =>
                         {
@@ -211,13 +212,12 @@ namespace RabbitTV
                             LogLoginDay("*************");
                             LogLoginDay(DateTime.Now.ToString() + ": " + message);
                             LogLoginDay("*************");
+                            received.TrySetResult(message);
                         };
-                        // BasicConsume returns before any delivery arrives, and the connection is
-                        // disposed when the using block ends. The returned value is therefore
-                        // normally the initial "aaa", and later deliveries may never reach the
-                        // handler.
+                        // BasicConsume returns before any delivery arrives, so the first delivery
+                        // is awaited before the using blocks close the connection.
                         string consumerTag = channel.BasicConsume(queueName, true, consumer);
-                        return message;
+                        return await received.Task;
                     }
 
 
@@ -316,15 +316,15 @@ namespace RabbitTV
         }
         private bool changeHDMI2()
         {
-            return SendBodyMessageRabbit("change_HDMI2", "change HMDI 1");
+            return SendBodyMessageRabbit("change_HDMI2", "change HMDI 2");
         }
         private bool changeHDMI3()
         {
-            return SendBodyMessageRabbit("change_HDMI3", "change HMDI 1");
+            return SendBodyMessageRabbit("change_HDMI3", "change HMDI 3");
         }
         private bool changeHDMI4()
         {
-            return SendBodyMessageRabbit("change_HDMI4", "change HMDI 1");
+            return SendBodyMessageRabbit("change_HDMI4", "change HMDI 4");
         }
         private bool SendBodyMessageRabbit(string Header, string Body)
         {
@@ -356,9 +356,7 @@ namespace RabbitTV
                         // durable, so a queued command can outlive a broker restart until it
                         // expires or is read.
                         properties.DeliveryMode = 2;
-                        // The command travels in the message Type property, not in the body. A
-                        // receiver must switch on Type, because the HDMI 2 to 4 commands all carry
-                        // the same body text.
+                        // The command travels in the message Type property, not in the body.
                         properties.Type = Header;
                         // The per-message TTL is TimeDestruc read as milliseconds, so a value of
                         // 5000 drops an unread command after five seconds. A command left waiting
@@ -385,13 +383,8 @@ namespace RabbitTV
 
     public abstract class BaseMessageListener
     {
-        /// <summary>
-        /// The channel and connection are static, so all listener instances share them. A second
-        /// Start replaces the first connection without closing it, and Stop closes only the latest
-        /// one.
-        /// </summary>
-        private static IModel channel;
-        private static IConnection connection;
+        private IModel channel;
+        private IConnection connection;
 
         protected BaseMessageListener()
         {

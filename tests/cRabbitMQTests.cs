@@ -54,9 +54,10 @@ public class cRabbitMQTests
 
         Assert.True(rabbit.SendMessageTV(cRabbitMQ.TypeMessage.On));
         Assert.True(rabbit.SendMessageTV(cRabbitMQ.TypeMessage.ChangeHDMI1));
+        Assert.True(rabbit.SendMessageTV(cRabbitMQ.TypeMessage.ChangeHDMI3));
         Assert.False(rabbit.SendMessageTV((cRabbitMQ.TypeMessage)99));
 
-        foreach (var (type, body) in new[] { ("On_TV", "Encendiendo"), ("change_HDMI1", "change HMDI 1") })
+        foreach (var (type, body) in new[] { ("On_TV", "Encendiendo"), ("change_HDMI1", "change HMDI 1"), ("change_HDMI3", "change HMDI 3") })
         {
             var message = Get(queue);
             Assert.Equal(type, message.BasicProperties.Type);
@@ -107,6 +108,15 @@ public class cRabbitMQTests
     }
 
     [Fact]
+    public async Task ReadMessageGenericAsync_ReturnsTheDeliveredBody()
+    {
+        var queue = NewQueue();
+        new cRabbitMQ(Url, queue, NewQueue(), 60000).SendMessageGeneric("t", "hola");
+
+        Assert.Equal("hola", await new cRabbitMQ(Url, NewQueue(), queue, 60000).ReadMessageGenericAsync());
+    }
+
+    [Fact]
     public async Task ReadMessageGenericAsync2_LogsLaterDeliveries_ThrowsOnMissingQueue()
     {
         var queue = NewQueue();
@@ -151,6 +161,24 @@ public class cRabbitMQTests
 
         Assert.Equal("guardado", new cRabbitMQ(Url, NewQueue(), queue, 60000).ReadMessageGeneric());
         Assert.Empty(listener.Bodies);
+    }
+
+    [Fact]
+    public void BaseMessageListener_StopLeavesAnotherListenerRunning()
+    {
+        var (first, second) = (NewQueue(), NewQueue());
+        Declare(first);
+        Declare(second);
+        var (firstListener, secondListener) = (new Listener(), new Listener());
+        firstListener.Start(Url, first);
+        secondListener.Start(Url, second);
+
+        firstListener.Stop();
+        new cRabbitMQ(Url, second, NewQueue(), 60000).SendMessageGeneric("t", "sigue");
+
+        Assert.True(secondListener.Bodies.TryTake(out var body, 5000));
+        Assert.Equal("sigue", body);
+        secondListener.Stop();
     }
 
     [Fact]
