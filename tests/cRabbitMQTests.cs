@@ -113,7 +113,7 @@ public class cRabbitMQTests
         var queue = NewQueue();
         new cRabbitMQ(Url, queue, NewQueue(), 60000).SendMessageGeneric("t", "hola");
 
-        Assert.Equal("hola", await new cRabbitMQ(Url, NewQueue(), queue, 60000).ReadMessageGenericAsync());
+        Assert.Equal("hola", await new cRabbitMQ(Url, NewQueue(), queue, 60000).ReadMessageGenericAsync().WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
