@@ -212,11 +212,14 @@ namespace RabbitTV
                             LogLoginDay("*************");
                             LogLoginDay(DateTime.Now.ToString() + ": " + message);
                             LogLoginDay("*************");
+                            if (!received.Task.IsCompleted) channel.BasicAck(ea.DeliveryTag, false);
                             received.TrySetResult(message);
                         };
                         // BasicConsume returns before any delivery arrives, so the first delivery
-                        // is awaited before the using blocks close the connection.
-                        string consumerTag = channel.BasicConsume(queueName, true, consumer);
+                        // is awaited before the using blocks close the connection. Only that one is
+                        // acknowledged; a later unacknowledged delivery is requeued when the channel closes.
+                        channel.BasicQos(0, 1, false);
+                        string consumerTag = channel.BasicConsume(queueName, false, consumer);
                         return await received.Task;
                     }
 

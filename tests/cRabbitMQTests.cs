@@ -108,12 +108,16 @@ public class cRabbitMQTests
     }
 
     [Fact]
-    public async Task ReadMessageGenericAsync_ReturnsTheDeliveredBody()
+    public async Task ReadMessageGenericAsync_ReturnsTheDeliveredBody_LeavesTheNextQueued()
     {
         var queue = NewQueue();
-        new cRabbitMQ(Url, queue, NewQueue(), 60000).SendMessageGeneric("t", "hola");
+        var writer = new cRabbitMQ(Url, queue, NewQueue(), 60000);
+        writer.SendMessageGeneric("t", "hola");
+        writer.SendMessageGeneric("t", "siguiente");
+        var reader = new cRabbitMQ(Url, NewQueue(), queue, 60000);
 
-        Assert.Equal("hola", await new cRabbitMQ(Url, NewQueue(), queue, 60000).ReadMessageGenericAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("hola", await reader.ReadMessageGenericAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("siguiente", reader.ReadMessageGeneric());
     }
 
     [Fact]
