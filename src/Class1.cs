@@ -277,6 +277,7 @@ namespace RabbitTV
         /// Writes to log/dd-MM-yyyy.txt under the application base directory, which gives a new
         /// file each calendar day. The directory is created on first use.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void LogLoginDay(string texto)
         {
             string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
@@ -289,8 +290,8 @@ namespace RabbitTV
 
             System.IO.StreamWriter file = null;
 
-            // A new file is created if none exists, otherwise the line is appended. Concurrent
-            // calls from consumer threads can collide when they open the same file.
+            // A new file is created if none exists, otherwise the line is appended. Calls from
+            // consumer threads run one at a time, so they do not open the same file together.
             if (!(System.IO.File.Exists(logPath)))
                 file = new System.IO.StreamWriter(logPath);
             else
