@@ -413,7 +413,7 @@ namespace RabbitTV
         /// </summary>
         public void Stop()
         {
-            channel.Close(200, "Cerrado");
+            channel.Close(RabbitMQ.Client.Framing.Constants.ReplySuccess, "Cerrado");
             connection.Close();
         }
     }
