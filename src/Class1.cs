@@ -156,9 +156,7 @@ namespace RabbitTV
                 {
 
                     {
-                        string exchangeName = _QueueRead;
                         string queueName = _QueueRead;
-                        string routingKey = _QueueRead;
                         // The read queue is declared with the same durable, non-exclusive,
                         // non-auto-delete flags as the write side. Different flags on an existing
                         // queue would make the broker reject the declare.
@@ -170,7 +168,6 @@ namespace RabbitTV
                         // "no message" from a message with an empty body.
                         if (resultado == null) return "";
 
-                        var properties = resultado.BasicProperties;
                         var body = resultado.Body;
                         message = Encoding.UTF8.GetString(body);
 
@@ -200,9 +197,7 @@ namespace RabbitTV
                 using (var channel = connection.CreateModel())
                 {
                     {
-                        string exchangeName = _QueueRead;
                         string queueName = _QueueRead;
-                        string routingKey = _QueueRead;
                         var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
                         var consumer = new EventingBasicConsumer(channel);
                         consumer.Received += (model, ea) =>
@@ -219,7 +214,7 @@ namespace RabbitTV
                         // is awaited before the using blocks close the connection. Only that one is
                         // acknowledged; a later unacknowledged delivery is requeued when the channel closes.
                         channel.BasicQos(0, 1, false);
-                        string consumerTag = channel.BasicConsume(queueName, false, consumer);
+                        channel.BasicConsume(queueName, false, consumer);
                         return await received.Task;
                     }
 
@@ -246,9 +241,7 @@ namespace RabbitTV
                 // BasicConsume fails.
                 var connection = factory.CreateConnection();
                 var channel = connection.CreateModel();
-                string exchangeName = _QueueRead;
                 string queueName = _QueueRead;
-                string routingKey = _QueueRead;
                 var consumer = new EventingBasicConsumer(channel);
                 consumer.Received += (model, ea) =>
                 {
