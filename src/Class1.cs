@@ -323,7 +323,7 @@ namespace RabbitTV
         {
             return SendBodyMessageRabbit("change_HDMI4", "change HMDI 4");
         }
-        private bool SendBodyMessageRabbit(string Header, string Body)
+        private bool SendBodyMessageRabbit(string type, string Body)
         {
             try
             {
@@ -354,7 +354,7 @@ namespace RabbitTV
                         // expires or is read.
                         properties.DeliveryMode = 2;
                         // The command travels in the message Type property, not in the body.
-                        properties.Type = Header;
+                        properties.Type = type;
                         // The per-message TTL is TimeDestruc read as milliseconds, so a value of
                         // 5000 drops an unread command after five seconds. A command left waiting
                         // longer than that is discarded instead of reaching the TV.
